@@ -107,7 +107,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
 
             var authData = SecurityDataProvider.GetSecurityContext();
 
-            var filter = BsonSerializer.Deserialize<BsonDocument>(command.Filter);
+            FilterDefinition<BsonDocument> filter = BsonSerializer.Deserialize<BsonDocument>(command.Filter);
             filter = RowLevelSecurityFilterInjection.InjectRowLevelSecurityFilter(filter, PdsActionEnum.Write, authData);
 
             // append filter with organization id if present

@@ -390,9 +390,9 @@ namespace ObvaRen.GraphQL.Extensions
 
         /// <summary>
         /// Every collection argument is materialized with ToArray, so none of them may be null.
-        /// Entity names are sent empty, leaving the filter and reference id to select the targets.
+        /// The entity comes from T, and the filter selects the records in its collection.
         /// </summary>
-        public async Task<Response> ChangeSecurityPermissionAsync(
+        public async Task<Response> ChangeSecurityPermissionAsync<T>(
           IEnumerable<string> idsAllowedToDelete,
           IEnumerable<string> idsAllowedToRead,
           IEnumerable<string> idsAllowedToUpdate,
@@ -406,8 +406,8 @@ namespace ObvaRen.GraphQL.Extensions
         {
             var response = await this.changeSecurityPermissionCommandHandler.HandleAsync(new ChangeSecurityPermissionCommand
             {
-                EntityFullName = string.Empty,
-                EntityName = string.Empty,
+                EntityFullName = typeof(T).FullName,
+                EntityName = typeof(T).Name,
                 Filter = filter,
                 IdsAllowedToDelete = idsAllowedToDelete.ToArray(),
                 IdsAllowedToRead = idsAllowedToRead.ToArray(),

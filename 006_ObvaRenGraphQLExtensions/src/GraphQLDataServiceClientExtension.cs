@@ -7,6 +7,7 @@ using ObvaRen.GraphQL.Infrastructure;
 using ObvaRen.GraphQL.QueryHandlers;
 using ObvaRen.GraphQL.Validators;
 using ObvaRen.Genesis.Framework.PDS.TagValidator;
+using ObvaRen.Genesis.Framework;
 using ObvaRen.Genesis.Framework.Infrastructure;
 namespace ObvaRen.GraphQL.Extensions;
 
@@ -39,6 +40,7 @@ public static class GraphQLDataServiceClientExtension
 
         container.AddSingleton<AggregateQueryValidator>();
         container.AddSingleton<GenericQueryValidator>();
+        container.AddSingleton<AggregateQueryHandler>();
 
         container.AddSingleton<DefaultValueInjection>();
         container.AddSingleton<RoleInterpretor>();

@@ -1,8 +1,7 @@
 using ObvaRen.Genesis.Framework.Infrastructure;
 using ObvaRen.Genesis.Framework.PDS.Entity;
 using ObvaRen.GraphQL.Models;
-using ObvaRen.StorageService.Driver;
-using ObvaRen.StorageService.Queries;
+using ObvaRen.Genesis.Framework;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using System;

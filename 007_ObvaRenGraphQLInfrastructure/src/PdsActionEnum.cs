@@ -1,0 +1,13 @@
+namespace ObvaRen.GraphQL.Infrastructure
+{
+    public enum PdsActionEnum
+    {
+        Read,
+        Write,
+        Update,
+        UpdateRow,
+        Delete,
+        Remove,
+        Export
+    }
+}

@@ -1,0 +1,6 @@
+namespace ObvaRen.GraphQL.Infrastructure
+{
+    public class RoleInterpretor
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace ObvaRen.GraphQL.Models
+{
+    public class Response
+    {
+        public List<string> ErrorMessages { get; set; }
+    }
+}
