@@ -48,7 +48,7 @@ public class ExportEntityDataCommandHandler : ICommandHandler<ExportEntityDataCo
 
         command.ProjectedFields =
             InjectColumnLevelSecurity(command, securityContextProvider.GetSecurityContext().Roles?.ToList());
-        var skip = Math.Max(0, command.PageNumber * command.PageSize);
+        var skip = Math.Max(0, (command.PageNumber - 1) * command.PageSize);
         BsonDocument project = new BsonDocument(command.ProjectedFields.Select(field => new KeyValuePair<string, object>(field, 1)));
         project.Add(new BsonElement("_id", 0));
         project.Remove("ItemId");

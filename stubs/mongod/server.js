@@ -242,7 +242,10 @@ function run(body, sequences, connectionId) {
       return { cursorsKilled: cmd.cursors, cursorsNotFound: [], cursorsAlive: [], cursorsUnknown: [], ok: 1 };
     case "aggregate": {
       const pipeline = cmd.pipeline || [];
-      const result = mingo.aggregate(load(db, cmd.aggregate), pipeline, { collation: cmd.collation });
+      const search = pipeline[0]?.$match && takeText(pipeline[0].$match);
+      const documents = search ? textSearch(load(db, cmd.aggregate), search) : load(db, cmd.aggregate);
+      const result = mingo.aggregate(documents, pipeline, { collation: cmd.collation });
+      result.forEach((document) => delete document[TEXT_SCORE]);
       return cursorReply(db, cmd.aggregate, result, cmd.cursor?.batchSize ?? 101, "firstBatch");
     }
     case "insert": return insert(db, cmd, sequences);
