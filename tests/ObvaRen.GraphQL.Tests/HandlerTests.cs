@@ -49,14 +49,14 @@ public class HandlerTests
     private static IEnumerable<string> Titles(QueryResponse<object> response) => response.Data.Cast<Article>().Select(a => a.Title);
 
     [Fact]
-    public void RegistrationScansTypesAndValidatorsAndBootsTheTenantsCache()
+    public async Task RegistrationScansTypesAndValidatorsAndBootsTheTenantsCache()
     {
         SignIn();
 
         Assert.Equal(typeof(Article), Services.GetRequiredService<IAssemblyLoaderService>().GetEntityType(nameof(Article)));
         Assert.NotNull(Services.GetService(typeof(TagValidators.RejectingValidator)));
-        Assert.Equal(new[] { "editor", "reader" }, Services.GetRequiredService<EntityCache>().Get<Models.EntityDefaultPermissionSettings>(nameof(Article)).Result.RolesAllowedToRead);
-        Assert.Equal(new[] { "editor", "reader" }, Services.GetRequiredService<IRedisCacheStorage>().Get<Models.EntityColumnPermisssion>(nameof(Article)).Result.Permissions);
+        Assert.Equal(new[] { "editor", "reader" }, (await Services.GetRequiredService<EntityCache>().Get<Models.EntityDefaultPermissionSettings>(nameof(Article))).RolesAllowedToRead);
+        Assert.Equal(new[] { "editor", "reader" }, (await Services.GetRequiredService<IRedisCacheStorage>().Get<Models.EntityColumnPermisssion>(nameof(Article))).Permissions);
         var children = new ServiceCollection();
         AssemblyLoaderService.ScanChildTagValidators(children, AppContext.BaseDirectory, Microsoft.Extensions.Logging.Abstractions.NullLogger<TypeLoader>.Instance);
         Assert.Contains(children, d => d.ServiceType == typeof(ZalvalorRootEntityBaseValidator));

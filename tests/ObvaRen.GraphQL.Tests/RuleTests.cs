@@ -147,7 +147,7 @@ public class RuleTests
     [InlineData("tag_two", "One ore more invalid character found in tag some of your tag names.Use only alphaneumaric English letters.")]
     [InlineData("tägg", "One ore more invalid character found in tag some of your tag names.Use only alphaneumaric English letters.")]
     [InlineData("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa", "Tag Length should not be more than 64.")]
-    public void TagFormatRules(string tag, string message)
+    public void TagFormatRules(string tag, string? message)
     {
         var errors = new TagValidator().Validate(tag).Errors;
 
