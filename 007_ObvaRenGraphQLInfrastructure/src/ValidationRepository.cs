@@ -20,9 +20,9 @@ namespace ObvaRen.GraphQL.Infrastructure
 
         public bool EntityExistsWithUpdatePermission(string entityName, string itemId, string userId, string[] roles)
         {
-            var filter = Builders<BsonDocument>.Filter;
-            return Collection(entityName).Find(filter.Eq("_id", itemId)
-                & filter.Or(filter.AnyEq("IdsAllowedToUpdate", userId), filter.AnyIn("RolesAllowedToUpdate", roles))).Any();
+            var filter = RowLevelSecurityFilterInjection.InjectRowLevelSecurityFilter(Builders<BsonDocument>.Filter.Eq("_id", itemId),
+                PdsActionEnum.Update, new SecurityContext { UserId = userId }, roles.ToList());
+            return Collection(entityName).Find(filter).Any();
         }
 
         private IMongoCollection<BsonDocument> Collection(string entityName)

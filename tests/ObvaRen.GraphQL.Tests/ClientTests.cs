@@ -12,11 +12,6 @@ namespace ObvaRen.GraphQL.Tests;
 /// </summary>
 public class ClientTests
 {
-    private static Dictionary<string, object> Tagged(params (string Key, object Value)[] updates) =>
-        updates.Append(("Tags", new[] { "news" })).ToDictionary(u => u.Key, u => u.Value);
-
-    private static string ById(EntityBase record) => $"{{_id: '{record.ItemId}'}}";
-
     private static Article Stored(EntityBase record, string tenant = Main) => Articles(tenant).Find(a => a.ItemId == record.ItemId).SingleOrDefault();
 
     private static List<ChangeLogs> ChangeLogsOf(EntityBase record) =>

@@ -109,7 +109,7 @@ public class HandlerTests
 
         Assert.Equal(1, response.TotalCount);
         Assert.Equal(records[0].ItemId, response.Data.Cast<Article>().Single().ItemId);
-        Assert.Contains("No documents found", (await Client.DeleteAsync<Article>($"{{_id: '{records[1].ItemId}'}}")).ErrorMessages);
+        Assert.Contains("No documents found", (await Client.DeleteAsync<Article>(ById(records[1]))).ErrorMessages);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using MongoDB.Driver;
 using ObvaRen.Genesis.Framework;
 using ObvaRen.Genesis.Framework.Infrastructure;
+using ObvaRen.Genesis.Framework.PDS.Entity;
 using ObvaRen.GraphQL.Abstractions;
 using ObvaRen.GraphQL.Extensions;
 using ObvaRen.GraphQL.Infrastructure;
@@ -93,6 +94,14 @@ public static class Host
     {
         ItemId = Guid.NewGuid().ToString(), Title = title, Language = "en", Tags = tags.Length > 0 ? tags : new[] { "news" }
     };
+
+    /// <summary>
+    /// An update of the given fields; an update carries the record's tags, which are validated.
+    /// </summary>
+    public static Dictionary<string, object> Tagged(params (string Key, object Value)[] updates) =>
+        updates.Append(("Tags", new[] { "news" })).ToDictionary(u => u.Key, u => u.Value);
+
+    public static string ById(EntityBase record) => $"{{_id: '{record.ItemId}'}}";
 
     public static IMongoCollection<Article> Articles(string tenant = Main) => Mongo.GetDatabase(tenant).GetCollection<Article>("Articles");
 }

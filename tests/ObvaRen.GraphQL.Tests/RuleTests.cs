@@ -21,8 +21,6 @@ namespace ObvaRen.GraphQL.Tests;
 /// </summary>
 public class RuleTests
 {
-    private static Dictionary<string, object> Tagged(string key, object value) => new() { [key] = value, ["Tags"] = new[] { "news" } };
-
     [Fact]
     public async Task RowLevelSecurityKeepsRecordsFromCallersWithoutTheRight()
     {
@@ -37,7 +35,7 @@ public class RuleTests
 
         SignIn(user: "reader-1", role: "reader");
         Assert.Single(Client.Query<Article>(new[] { "Title" }, filter, "{}", 1, 10));
-        var update = await Client.UpdateAsync<Article>(Tagged("Views", 5), filter);
+        var update = await Client.UpdateAsync<Article>(Tagged(("Views", 5)), filter);
         Assert.Equal("Item doesn't exist or you don't have enough permission", Assert.Single(update.ErrorMessages));
         var delete = await Client.DeleteAsync<Article>(filter);
         Assert.Equal("User does not have enough permission to perform this operation", Assert.Single(delete.ErrorMessages));
@@ -54,13 +52,13 @@ public class RuleTests
         var record = NewArticle("columns");
         await Client.InsertAsync(record);
         var handler = Services.GetRequiredService<GenericUpdateCommandHandler>();
-        var filter = $"{{_id: '{record.ItemId}'}}";
+        var filter = ById(record);
 
         var set = await handler.HandleAsync(new GenericUpdateCommand
         {
-            Filter = filter, TypeName = nameof(Article), TypeFullName = typeof(Article).FullName, EntityData = Newtonsoft.Json.Linq.JObject.FromObject(Tagged("Secret", "s"))
+            Filter = filter, TypeName = nameof(Article), TypeFullName = typeof(Article).FullName, EntityData = Newtonsoft.Json.Linq.JObject.FromObject(Tagged(("Secret", "s")))
         });
-        var increment = await Client.PushUpdateAsync<Article>(Tagged("Views", 1), filter, null, "{Secret: 'x'}", null);
+        var increment = await Client.PushUpdateAsync<Article>(Tagged(("Views", 1)), filter, null, "{Secret: 'x'}", null);
 
         Assert.False(set.Success);
         Assert.Equal("Column level security failed", set.ErrorMessage);
@@ -70,7 +68,7 @@ public class RuleTests
         SignIn(user: "editor-1", role: "guest");
         var pull = await Services.GetRequiredService<GenericPullUpdateCommandHandler>().HandleAsync(new GenericPullUpdateCommand
         {
-            Filter = filter, TypeName = nameof(Article), TypeFullName = typeof(Article).FullName, EntityData = Newtonsoft.Json.Linq.JObject.FromObject(Tagged("Views", 1)), UpdateQuery = "{Comments: {}}"
+            Filter = filter, TypeName = nameof(Article), TypeFullName = typeof(Article).FullName, EntityData = Newtonsoft.Json.Linq.JObject.FromObject(Tagged(("Views", 1))), UpdateQuery = "{Comments: {}}"
         });
         Assert.Equal("Don't have permission to update entity", pull.ValidationResult.Errors.Single().PropertyName);
         SignIn();
