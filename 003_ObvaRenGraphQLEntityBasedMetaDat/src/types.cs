@@ -101,7 +101,8 @@ namespace ObvaRen.GraphQL.EntityBasedMetaData
             {
                 attrTypeDetails.IsCollection = true;
 
-                var typeArg = propertyType.GetGenericArguments().First();
+                // A non-generic collection holds objects, which are not supported.
+                var typeArg = propertyType.GetGenericArguments().FirstOrDefault() ?? typeof(object);
 
                 attrTypeDetails.ElementTypeName = typeArg.Name;
                 attrTypeDetails.ElementType = typeArg;

@@ -91,7 +91,7 @@ public class ExportEntityDataCommandHandler : ICommandHandler<ExportEntityDataCo
         }
 
         var permittedFields = fieldLavelPermission.Attributes
-            .Where(a => a.Permissions != null && a.Permissions.Any(p => roles.Contains(p))).ToList();
+            .Where(a => a.Permissions != null && roles != null && a.Permissions.Any(p => roles.Contains(p))).ToList();
         return query.ProjectedFields.Where(f => permittedFields.Any(p => p.ColumnName == f)).ToList();
     }
 

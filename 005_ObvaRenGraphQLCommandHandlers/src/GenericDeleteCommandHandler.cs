@@ -69,7 +69,7 @@ public class GenericDeleteCommandHandler : ICommandHandler<GenericDeleteCommand,
         {
             var entityType = AssemblyLoaderService.GetType(command.TypeFullName);
             var entity = (EntityBase)BsonSerializer.Deserialize(collection.Find(filter).FirstOrDefault(), entityType);
-            ChangeLogs changeLogs = ChangeLogs.Updated(securityContext.TenantId, command.TypeName, entity.ItemId, command, entity, securityContext.UserId, securityContext.Language, entity, "Update Operation", "");
+            ChangeLogs changeLogs = ChangeLogs.Deleted(securityContext.TenantId, command.TypeName, entity.ItemId, command, entity, securityContext.UserId, securityContext.Language, entity, "Delete Operation");
             MainRepository.SaveAsync(changeLogs, "ChangeLogs").GetAwaiter().GetResult();
         }
 

@@ -109,6 +109,9 @@ namespace ObvaRen.GraphQL.CommandHandlers
 
         private ValidationResult ValidateAllChild(ValidationResult validationResult, object obj, bool isInsert)
         {
+            // A null element of a child list has nothing to validate.
+            if (obj == null)
+                return validationResult;
             _logger.LogWarning("------------------------------ " + JsonConvert.SerializeObject(obj));
             if (typeof(BlocksRootEntityBase).IsAssignableFrom(obj.GetType()))
             {

@@ -72,7 +72,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
 
                 foreach (var property in jItem)
                 {
-                    if (!entityProperties.Any(p => p.Name == property.Key) && !_batchExpandoWrapper.ContainsKey(property.Key) || property.Key == "_id")
+                    if (!entityProperties.Any(p => p.Name == property.Key) && !_batchExpandoWrapper.ContainsKey(property.Key == "_id" ? "ItemId" : property.Key))
                     {
                         _batchExpandoWrapper.Add(property.Key == "_id" ? "ItemId" : property.Key, property.Value);
                     }
@@ -227,6 +227,19 @@ namespace ObvaRen.GraphQL.CommandHandlers
         private Task DoUpdateBasedOnFilter(string entityName, IDictionary<string, object> updates, FilterDefinition<BsonDocument> filter, BsonDocument updateQuery, BsonDocument pushQuery, BsonDocument arrayFilter)
         {
             var subQuery = new BsonDocument(true);
+            // Each value is written by the serializer of its own type, as the entity stores it.
+            var setDocument = new BsonDocument();
+            using (var writer = new MongoDB.Bson.IO.BsonDocumentWriter(setDocument))
+            {
+                writer.WriteStartDocument();
+                foreach (var update in updates)
+                {
+                    writer.WriteName(update.Key);
+                    BsonSerializer.Serialize(writer, update.Value?.GetType() ?? typeof(object), update.Value);
+                }
+                writer.WriteEndDocument();
+            }
+            subQuery.Add("$set", setDocument);
             if (updateQuery != null)
             {
                 subQuery.Add("$pull", updateQuery);

@@ -100,7 +100,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
                 PropertyInfo[] properties = typeof(EntityBase).GetProperties();
                 foreach (var property in json)
                 {
-                    if ((properties.Any(p => p.Name == property.Key) == false && !expando.ContainsKey(property.Key)) || property.Key == "_id")
+                    if (properties.Any(p => p.Name == property.Key) == false && !expando.ContainsKey(property.Key == "_id" ? "ItemId" : property.Key))
                     {
                         expando.Add(property.Key == "_id" ? "ItemId" : property.Key, property.Value);
                     }
@@ -303,7 +303,9 @@ namespace ObvaRen.GraphQL.CommandHandlers
             {
                 var entityType = AssemblyLoaderService.GetType(typeFullName);
 
-                var obj = JObject.Parse(query.Replace("_id", "ItemId"));
+                var obj = JObject.Parse(query);
+                foreach (var idProperty in obj.Descendants().OfType<JProperty>().Where(p => p.Name == "_id").ToList())
+                    idProperty.Replace(new JProperty("ItemId", idProperty.Value));
                 var typeWiseQuery = new Dictionary<string, object>();
 
                 foreach (var item in obj)

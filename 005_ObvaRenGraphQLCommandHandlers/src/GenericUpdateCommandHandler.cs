@@ -193,7 +193,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
                 {
                     // Stored fields that are EntityBase properties are left out, except "_id",
                     // which is renamed to ItemId.
-                    if ((!keyFounds.Any(p => p.Name == property.Key) && !myExpando.ContainsKey(property.Key)) || property.Key == "_id")
+                    if (!keyFounds.Any(p => p.Name == property.Key) && !myExpando.ContainsKey(property.Key == "_id" ? "ItemId" : property.Key))
                         myExpando.Add(property.Key == "_id" ? "ItemId" : property.Key, property.Value);
                 }
                 var _obj = (EntityBase)((JToken)JObject.FromObject(myExpando)).ToObject(entityType);

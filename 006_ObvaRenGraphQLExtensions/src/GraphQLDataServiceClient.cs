@@ -345,6 +345,10 @@ namespace ObvaRen.GraphQL.Extensions
 
             var sortDefinition = BsonSerializer.Deserialize<BsonDocument>(sort);
             var projection = this.InjectColumnLevelSecurity<T>(fields, securityContextProvider.GetSecurityContext().Roles.ToList());
+            // With no permitted field there is nothing to read: an empty projection would return
+            // every field.
+            if (!projection.Any())
+                return Enumerable.Empty<T>();
             var projectionQuery = BuildProjection(projection);
 
             // Pages are 1-based: page 3 of size 20 skips 40 documents and returns at most 20.
@@ -448,7 +452,7 @@ namespace ObvaRen.GraphQL.Extensions
                 securityContextProvider.GetSecurityContext().Roles.ToList());
 
             var result = await collection.Find(filterDefinition).FirstOrDefaultAsync();
-            return BsonSerializer.Deserialize<T>(result);
+            return result == null ? default : BsonSerializer.Deserialize<T>(result);
         }
 
         /// <summary>
@@ -470,7 +474,7 @@ namespace ObvaRen.GraphQL.Extensions
 
             var result = await collection.Find(filterDefinition).FirstOrDefaultAsync();
             var assemblyType = GetEntityType(entityName);
-            return BsonSerializer.Deserialize(result, assemblyType);
+            return result == null ? null : BsonSerializer.Deserialize(result, assemblyType);
         }
     }
 }

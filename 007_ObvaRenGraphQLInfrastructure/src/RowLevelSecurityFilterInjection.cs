@@ -8,7 +8,7 @@ namespace ObvaRen.GraphQL.Infrastructure
     {
         /// <summary>
         /// Keeps the records whose rights for the action name the user's id or one of the roles,
-        /// the context's roles when none are given.
+        /// the context's roles when none are given; with no roles at all only the id counts.
         /// </summary>
         public static FilterDefinition<BsonDocument> InjectRowLevelSecurityFilter(FilterDefinition<BsonDocument> filter,
             PdsActionEnum action, SecurityContext context, List<string> roles = null)
@@ -22,7 +22,7 @@ namespace ObvaRen.GraphQL.Infrastructure
             };
             var builder = Builders<BsonDocument>.Filter;
             return filter & builder.Or(builder.AnyEq("IdsAllowedTo" + right, context.UserId),
-                builder.AnyIn("RolesAllowedTo" + right, roles ?? context.Roles));
+                builder.AnyIn("RolesAllowedTo" + right, roles ?? context.Roles ?? Enumerable.Empty<string>()));
         }
     }
 }

@@ -85,7 +85,7 @@ namespace ObvaRen.GraphQL.Infrastructure
                         // ValidatorType is resolved from the assembly named TagValidators and must
                         // be registered in the service provider.
                         Type serviceType = Type.GetType(string.Format("{0}, TagValidators", validator.ValidatorType));
-                        object serviceInstance = serviceProvider.GetService(serviceType);
+                        object serviceInstance = serviceType == null ? null : serviceProvider.GetService(serviceType);
                         if (serviceInstance == null)
                         {
                             string errorMessage = $"No tag validator instance of type: {serviceType} found for TagName: {tagName} that AppliesToEntity: {entityName} in tenant: {tenantId}.";

@@ -42,7 +42,7 @@ namespace ObvaRen.GraphQL.Infrastructure
 
         /// <summary>
         /// Returns the first entity's failing rule result as soon as one is found; otherwise
-        /// returns the first tag result, and null for an empty batch.
+        /// returns the first failing tag result, else the first one, and null for an empty batch.
         /// </summary>
         public ValidationResult IsSatisfiedby(IEnumerable<EntityBase> entities)
         {
@@ -55,11 +55,10 @@ namespace ObvaRen.GraphQL.Infrastructure
                     return validationResult;
                 }
 
-                // Tag results are gathered but not checked inside the loop, so tag failures after
-                // the first entity are not returned.
+                // Tag results are gathered and checked after the loop, so every rule runs first.
                 results.Add(tagBasedValidationEngine.ValidateByTags(entity));
             }
-            return results.FirstOrDefault();
+            return results.FirstOrDefault(r => !r.IsValid) ?? results.FirstOrDefault();
         }
     }
 }

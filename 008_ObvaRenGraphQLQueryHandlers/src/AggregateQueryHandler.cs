@@ -81,7 +81,7 @@ namespace ObvaRen.GraphQL.QueryHandlers
 
             if (query.ReturnCount)
             {
-                response.TotalCount = collection.CountDocuments(filter);
+                response.TotalCount = firstAggeregate.Count().FirstOrDefault()?.Count ?? 0;
             }
 
             // Paging

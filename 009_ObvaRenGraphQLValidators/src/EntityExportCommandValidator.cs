@@ -64,7 +64,7 @@ namespace ObvaRen.GraphQL.Validators
             var allowedPermissions = entityPermissions.Permissions.ToList();
             SecurityDataProvider.GetSecurityContext();
 
-            return allowedPermissions.Any(p => roles.Contains(p));
+            return roles != null && allowedPermissions.Any(p => roles.Contains(p));
         }
     }
 }

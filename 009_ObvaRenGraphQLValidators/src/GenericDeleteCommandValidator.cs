@@ -37,7 +37,8 @@ namespace ObvaRen.GraphQL.Validators
                 .Must(HaveDocumentsToDelete)
                 .WithMessage("No documents found")
                 .Must(HavePermissionToDelete)
-                .WithMessage("User does not have enough permission to perform this operation");
+                .WithMessage("User does not have enough permission to perform this operation")
+                .When(p => !string.IsNullOrEmpty(p.Filter));
         }
 
         private bool HaveDocumentsToDelete(GenericDeleteCommand command)

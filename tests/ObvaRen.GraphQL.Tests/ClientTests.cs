@@ -34,6 +34,7 @@ public class ClientTests
 
         Assert.Equal(records[0].ItemId, Assert.Single(page).ItemId);
         Assert.Null(page[0].Secret);
+        Assert.Empty(Client.Query<Article>(new[] { "Secret" }, $"{{Title: '{title}'}}", "{}", 1, 2));
         var stored = Stored(records[0]);
         Assert.Equal(new[] { "editor", "reader" }, stored.RolesAllowedToRead);
         Assert.Equal(new[] { "editor-1" }, stored.IdsAllowedToUpdate);
@@ -48,7 +49,7 @@ public class ClientTests
         var record = NewArticle("update");
         await Client.InsertAsync(record);
 
-        var response = await Client.UpdateAsync<Article>(Tagged(("Title", "updated"), ("Views", 7)), ById(record));
+        var response = await Client.UpdateAsync<Article>(Tagged(("ItemId", record.ItemId), ("Title", "updated"), ("Views", 7)), ById(record));
 
         Assert.Empty(response.ErrorMessages);
         Assert.Equal(("updated", 7, "editor-1"), (Stored(record).Title, Stored(record).Views, Stored(record).LastUpdatedBy));
@@ -75,7 +76,7 @@ public class ClientTests
         record.Comments = new() { new Comment { Author = "ann", Text = "first" } };
         await Client.InsertAsync(record);
 
-        var pushed = await Client.PushUpdateAsync<Article>(Tagged(), ById(record), null, "{Comments: {Author: 'bob', Text: 'second'}}", null);
+        var pushed = await Client.PushUpdateAsync<Article>(Tagged(("ItemId", record.ItemId)), ById(record), null, "{Comments: {Author: 'bob', Text: 'second'}}", null);
         var edited = await Client.PushUpdateAsync<Article>(Tagged(), ById(record), "{'Comments.$[c].Text': 'edited'}", null, "{'c.Author': 'ann'}");
 
         Assert.Empty(pushed.ErrorMessages.Concat(edited.ErrorMessages));
@@ -90,10 +91,11 @@ public class ClientTests
         record.Comments = new() { new Comment { Author = "ann" }, new Comment { Author = "bob" } };
         await Client.InsertAsync(record);
 
-        var response = await Client.PullUpdateAsync<Article>(Tagged(), ById(record), "{Comments: {Author: 'ann'}}", null, null);
+        var response = await Client.PullUpdateAsync<Article>(Tagged(("ItemId", record.ItemId), ("Views", 4)), ById(record), "{Comments: {Author: 'ann'}}", null, null);
 
         Assert.Empty(response.ErrorMessages);
         Assert.Equal("bob", Assert.Single(Stored(record).Comments).Author);
+        Assert.Equal((4, "editor-1"), (Stored(record).Views, Stored(record).LastUpdatedBy));
     }
 
     [Fact]
@@ -107,8 +109,9 @@ public class ClientTests
 
         Assert.Empty(response.ErrorMessages);
         Assert.Null(Stored(record));
-        Assert.Contains(ChangeLogsOf(record), l => l.Action == "Updated" && l.CommandString == "");
+        Assert.Contains(ChangeLogsOf(record), l => l.Action == "Deleted" && l.Description == "Delete Operation");
         Assert.Contains(Bus.Sent, s => s.Message is GraphQlDataChangeEvent e && e.EventType == "Article.Deleted" && e.JsonPayload.Contains(record.ItemId));
+        Assert.Equal("Filter cannot be empty", Assert.Single((await Client.DeleteAsync<Article>("")).ErrorMessages));
     }
 
     [Fact]
@@ -163,6 +166,8 @@ public class ClientTests
         Assert.False(await Client.ExistsAsync("Article", "{Title: 'no such title'}"));
         Assert.Equal(record.ItemId, (await Client.GetItem<Article>(filter)).ItemId);
         Assert.Equal(record.Title, ((Article)await Client.GetItem("Article", filter)).Title);
+        Assert.Null(await Client.GetItem<Article>("{Title: 'no such title'}"));
+        Assert.Null(await Client.GetItem("Article", "{Title: 'no such title'}"));
         Assert.Equal(typeof(Article), Client.GetEntityType("Article"));
     }
 }

@@ -10,6 +10,7 @@ public class Article : EntityBase
     public string OrganizationId { get; set; }
     public List<Comment> Comments { get; set; }
     public Person Author { get; set; }
+    public List<Person> Contributors { get; set; }
 }
 
 public class Comment
@@ -28,5 +29,6 @@ public class Person : BlocksRootEntityBase
 /// </summary>
 public class Catalog : EntityBase
 {
+    public System.Collections.ArrayList Notes { get; set; }
     public Dictionary<string, string> Extras { get; set; }
 }

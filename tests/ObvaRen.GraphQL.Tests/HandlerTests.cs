@@ -163,6 +163,9 @@ public class HandlerTests
         var errors = (await validator.ValidateAsync(refusal)).Errors.Select(e => e.ErrorMessage).ToList();
         Assert.Contains("Failed to qualify UserReadableDatas", errors);
         Assert.Contains("PageSize should not be greater than 100", errors);
+        Security.Context.Roles = null;
+        Assert.Contains("Failed to qualify EntityPermissions", (await validator.ValidateAsync(Command("Title"))).Errors.Select(e => e.ErrorMessage));
+        Assert.Equal(GenericQueryResponseStatusEnum.Ok, (await ActivatorUtilities.CreateInstance<ExportEntityDataCommandHandler>(Services).HandleAsync(Command("Title"))).StatusCode);
     }
 
     [Fact]
@@ -180,7 +183,7 @@ public class HandlerTests
         Assert.Contains(article.AttributeMetas.Single(a => a.Name == nameof(Article.Author)).ObjectTypeDetails.AttributeMetas, a => a.Name == nameof(Person.Name));
         var catalog = metas.Single(m => m.EntityName == nameof(Catalog));
         Assert.True(catalog.IsNotSupported);
-        Assert.Equal("Extras", Assert.Single(catalog.AttributeMetas).Name);
+        Assert.Equal("Notes", Assert.Single(catalog.AttributeMetas).Name);
         Assert.Contains(metas, m => m.EntityName == nameof(Connection));
         Assert.Equal(new[] { "Id", "UserName", "Age" }, new FakeEntityMetaDataProvider().Get().Single().AttributeMetas.Select(a => a.Name));
     }
@@ -196,6 +199,9 @@ public class HandlerTests
         Assert.True(validator.IsSatisfiedby(new EntityBase[] { mine }).IsValid);
         Assert.Equal("Current user does not have permission to update the entity", validator.IsSatisfiedby(new EntityBase[] { mine, unknown }).Errors.Single().ErrorMessage);
         Assert.Equal("Redundant Space is no allowed for tag", validator.IsSatisfiedby(new EntityBase[] { bad }).Errors[0].ErrorMessage);
+        var unregistered = (await Insert(NewArticle("batch")))[0];
+        unregistered.Tags = new[] { "unknown" };
+        Assert.StartsWith("No tag registration found for TagName: unknown", validator.IsSatisfiedby(new EntityBase[] { mine, unregistered }).Errors.Single().ErrorMessage);
         mine.Language = "";
         Assert.Equal("Language field should not be empty", validator.IsSatisfiedby(new EntityBase[] { mine }).Errors.Single().ErrorMessage);
         Assert.Null(validator.IsSatisfiedby(Array.Empty<EntityBase>()));

@@ -87,6 +87,8 @@ public class RuleTests
         noLanguage.Language = null;
         var badChild = NewArticle("bad child");
         badChild.Author = new Person { Name = "p", Tags = new[] { " staff" } };
+        var afterNullChild = NewArticle("after null child");
+        afterNullChild.Contributors = new() { null, badChild.Author };
         var refusals = new (Article Record, string Message)[]
         {
             (duplicate, "Item Id already exists"),
@@ -94,7 +96,8 @@ public class RuleTests
             (NewArticle("format", "bad  tag"), "Redundant Space is no allowed for tag"),
             (NewArticle("unregistered", "unknown"), "No tag registration found for TagName: unknown that AppliesToEntity: Article in tenant: tenant-main."),
             (NewArticle("rejected", "rejected"), "Rejected by its tag validator"),
-            (badChild, "Tag should not begin with space.")
+            (badChild, "Tag should not begin with space."),
+            (afterNullChild, "Tag should not begin with space.")
         };
 
         foreach (var (record, message) in refusals)

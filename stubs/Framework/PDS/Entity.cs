@@ -67,6 +67,10 @@ namespace ObvaRen.Genesis.Framework.PDS.Entity
             string userId, string language, object entity, string description, string commandString) =>
             Create("Updated", tenantId, entityName, itemId, before, after, userId, language, entity, description, commandString);
 
+        public static ChangeLogs Deleted(string tenantId, string entityName, string itemId, object command, object before,
+            string userId, string language, object entity, string description) =>
+            Create("Deleted", tenantId, entityName, itemId, before, null, userId, language, entity, description, JsonConvert.SerializeObject(command));
+
         private static ChangeLogs Create(string action, string tenantId, string entityName, string itemId, object before, object after,
             string userId, string language, object entity, string description, string commandString) => new ChangeLogs
             {
