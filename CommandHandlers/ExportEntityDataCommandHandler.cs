@@ -70,7 +70,7 @@ public class ExportEntityDataCommandHandler : ICommandHandler<ExportEntityDataCo
                 command.ColumnTemplates, command.TimezoneOffset, command.DataSeparator, command.NewLineSeparator,
                 command.FileId, command.FileNameWithExtension);
 
-            await NotifyToClinetAsync(command.FileId, commandResponse.StatusCode.Equals(0),
+            await NotifyToClientAsync(command.FileId, commandResponse.StatusCode.Equals(0),
                 commandResponse.ErrorMessages.FirstOrDefault());
         }
         else
@@ -83,19 +83,19 @@ public class ExportEntityDataCommandHandler : ICommandHandler<ExportEntityDataCo
 
     public virtual List<string> InjectColumnLevelSecurity(ExportEntityDataCommand query, List<string> roles)
     {
-        var fieldLavelPermission = RedisCacheStorage.Get<EntityColumnPermisssion>(query.TypeName, "").GetAwaiter()
+        var fieldLevelPermission = RedisCacheStorage.Get<EntityColumnPermisssion>(query.TypeName, "").GetAwaiter()
             .GetResult();
-        if (fieldLavelPermission.Attributes == null)
+        if (fieldLevelPermission.Attributes == null)
         {
             return new List<string>();
         }
 
-        var permittedFields = fieldLavelPermission.Attributes
+        var permittedFields = fieldLevelPermission.Attributes
             .Where(a => a.Permissions != null && roles != null && a.Permissions.Any(p => roles.Contains(p))).ToList();
         return query.ProjectedFields.Where(f => permittedFields.Any(p => p.ColumnName == f)).ToList();
     }
 
-    private Task NotifyToClinetAsync(string fileId, bool success, string errorMessage)
+    private Task NotifyToClientAsync(string fileId, bool success, string errorMessage)
     {
         var exportEntityDataFinishedEvent = new
         {

@@ -132,12 +132,12 @@ namespace ObvaRen.GraphQL.CommandHandlers
                 }
             }
 
-            var type = obj as IList;
-            if (type != null)
+            var list = obj as IList;
+            if (list != null)
             {
-                foreach (var list in type)
+                foreach (var item in list)
                 {
-                    validationResult = ValidateAllChild(validationResult, list, isInsert);
+                    validationResult = ValidateAllChild(validationResult, item, isInsert);
 
                     if (!validationResult.IsValid)
                     {

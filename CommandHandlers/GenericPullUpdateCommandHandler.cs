@@ -52,48 +52,48 @@ namespace ObvaRen.GraphQL.CommandHandlers
 
         private ValidationResult ValidateAllObject(JObject EntityData, string TypeName, string Filter, Type entityType)
         {
-            var VRresult = new ValidationResult();
+            var validationResult = new ValidationResult();
             var collection = MongoRepository.GetTenantDataContext().GetCollection<BsonDocument>($"{TypeName}s");
-            var FilterValue = BsonSerializer.Deserialize<BsonDocument>(Filter);
-            var result = collection.Find(FilterValue).ToEnumerable();
-            bool isFirst = false;
-            foreach (var item in result)
+            var filterValue = BsonSerializer.Deserialize<BsonDocument>(Filter);
+            var records = collection.Find(filterValue).ToEnumerable();
+            bool hasEntity = false;
+            foreach (var item in records)
             {
-                IDictionary<string, object> _batchExpandoWrapper = new System.Dynamic.ExpandoObject();
+                IDictionary<string, object> expando = new System.Dynamic.ExpandoObject();
 
                 // convert given item into IDictionary so that it can be merged with result
                 foreach (var pair in EntityData)
                 {
-                    _batchExpandoWrapper.Add(pair.Key, pair.Value);
+                    expando.Add(pair.Key, pair.Value);
                 }
 
-                JObject jItem = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(item.ToDictionary()));
+                JObject storedRecord = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(item.ToDictionary()));
                 PropertyInfo[] entityProperties = typeof(EntityBase).GetProperties();
 
-                foreach (var property in jItem)
+                foreach (var property in storedRecord)
                 {
-                    if (!entityProperties.Any(p => p.Name == property.Key) && !_batchExpandoWrapper.ContainsKey(property.Key == "_id" ? "ItemId" : property.Key))
+                    if (!entityProperties.Any(p => p.Name == property.Key) && !expando.ContainsKey(property.Key == "_id" ? "ItemId" : property.Key))
                     {
-                        _batchExpandoWrapper.Add(property.Key == "_id" ? "ItemId" : property.Key, property.Value);
+                        expando.Add(property.Key == "_id" ? "ItemId" : property.Key, property.Value);
                     }
                 }
 
-                var entityObject = (EntityBase)JObject.FromObject(_batchExpandoWrapper).ToObject(entityType);
+                var entityObject = (EntityBase)JObject.FromObject(expando).ToObject(entityType);
 
-                var validationResult = BaseEntityValidator.IsSatisfiedby(entityObject, TypeName, false);
+                var entityValidation = BaseEntityValidator.IsSatisfiedby(entityObject, TypeName, false);
 
-                if (!isFirst)
+                if (!hasEntity)
                 {
-                    VRresult = validationResult;
-                    isFirst = true;
+                    validationResult = entityValidation;
+                    hasEntity = true;
                 }
                 else
                 {
-                    VRresult = VRresult.IsValid ? validationResult : VRresult;
+                    validationResult = validationResult.IsValid ? entityValidation : validationResult;
                 }
 
             }
-            return VRresult;
+            return validationResult;
         }
 
         public async Task<GraphQlCommandResponse> HandleAsync(GenericPullUpdateCommand command)
@@ -101,9 +101,9 @@ namespace ObvaRen.GraphQL.CommandHandlers
             var entityType = AssemblyLoaderService.GetType(command.TypeFullName);
             var entityObject = (EntityBase)command.EntityData.ToObject(entityType);
 
-            var rsult = ValidateAllObject(command.EntityData, command.TypeName, command.Filter, entityType);
-            if (!rsult.IsValid)
-                return new GraphQlCommandResponse(rsult);
+            var responseValidation = ValidateAllObject(command.EntityData, command.TypeName, command.Filter, entityType);
+            if (!responseValidation.IsValid)
+                return new GraphQlCommandResponse(responseValidation);
 
             var authData = SecurityDataProvider.GetSecurityContext();
 

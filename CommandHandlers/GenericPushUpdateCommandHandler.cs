@@ -47,10 +47,10 @@ namespace ObvaRen.GraphQL.CommandHandlers
             var entityType = AssemblyLoaderService.GetType(command.TypeFullName);
             var entityObject = (EntityBase)((JToken)command.EntityData).ToObject(entityType);
 
-            var validate = ValidateAllObject(command.EntityData, command.TypeName, command.Filter, entityType);
-            if (!validate.IsValid)
+            var responseValidation = ValidateAllObject(command.EntityData, command.TypeName, command.Filter, entityType);
+            if (!responseValidation.IsValid)
             {
-                return new GraphQlCommandResponse(validate);
+                return new GraphQlCommandResponse(responseValidation);
             }
 
             var authData = SecurityDataProvider.GetSecurityContext();
@@ -67,11 +67,11 @@ namespace ObvaRen.GraphQL.CommandHandlers
                 }
             }
 
-            var validate2 = await ValidateColumnLevelSecurity(command.TypeName, command.EntityData, authData);
-            if (!validate2.IsValid) return new GraphQlCommandResponse(validate2);
+            var columnSecurityValidation = await ValidateColumnLevelSecurity(command.TypeName, command.EntityData, authData);
+            if (!columnSecurityValidation.IsValid) return new GraphQlCommandResponse(columnSecurityValidation);
 
-            var validate3 = await ValidateQueryColumnLevelSecurity(command.TypeName, authData, command.UpdateQuery, command.PushQuery);
-            if (!validate3.IsValid) return new GraphQlCommandResponse(validate3);
+            var queryColumnSecurityValidation = await ValidateQueryColumnLevelSecurity(command.TypeName, authData, command.UpdateQuery, command.PushQuery);
+            if (!queryColumnSecurityValidation.IsValid) return new GraphQlCommandResponse(queryColumnSecurityValidation);
 
             var updates = BuildUpdatableAttributes(authData, command, entityType, entityObject);
 
@@ -85,22 +85,22 @@ namespace ObvaRen.GraphQL.CommandHandlers
             ValidationResult validationResult = new ValidationResult();
             var collection = MongoRepository.GetTenantDataContext().GetCollection<BsonDocument>(TypeName + "s");
             var filter = BsonSerializer.Deserialize<BsonDocument>(Filter);
-            var results = collection.Find(filter).ToEnumerable();
+            var records = collection.Find(filter).ToEnumerable();
             var resultCount = 0;
-            foreach (var result in results)
+            foreach (var record in records)
             {
                 IDictionary<string, object> expando = new System.Dynamic.ExpandoObject();
 
-                foreach (var item in EntityData)
+                foreach (var pair in EntityData)
                 {
-                    expando.Add(item.Key, item.Value);
+                    expando.Add(pair.Key, pair.Value);
                 }
 
-                var json = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(result.ToDictionary()));
-                PropertyInfo[] properties = typeof(EntityBase).GetProperties();
-                foreach (var property in json)
+                var storedRecord = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(record.ToDictionary()));
+                PropertyInfo[] entityProperties = typeof(EntityBase).GetProperties();
+                foreach (var property in storedRecord)
                 {
-                    if (properties.Any(p => p.Name == property.Key) == false && !expando.ContainsKey(property.Key == "_id" ? "ItemId" : property.Key))
+                    if (entityProperties.Any(p => p.Name == property.Key) == false && !expando.ContainsKey(property.Key == "_id" ? "ItemId" : property.Key))
                     {
                         expando.Add(property.Key == "_id" ? "ItemId" : property.Key, property.Value);
                     }
@@ -108,15 +108,15 @@ namespace ObvaRen.GraphQL.CommandHandlers
 
                 var entityObject = (EntityBase)((JToken)JObject.FromObject(expando)).ToObject(entityType);
 
-                var result2 = BaseEntityValidator.IsSatisfiedby(entityObject, TypeName, false);
+                var entityValidation = BaseEntityValidator.IsSatisfiedby(entityObject, TypeName, false);
 
                 if (resultCount++ == 0)
                 {
-                    validationResult = result2;
+                    validationResult = entityValidation;
                 }
                 else
                 {
-                    validationResult = validationResult.IsValid == false ? validationResult : result2;
+                    validationResult = validationResult.IsValid == false ? validationResult : entityValidation;
                 }
 
             }
@@ -209,11 +209,11 @@ namespace ObvaRen.GraphQL.CommandHandlers
 
             if (!string.IsNullOrWhiteSpace(command.UpdateQuery))
             {
-                mongoQuery.Add("$set", MakeUpdateQueryBosnDocument(command.UpdateQuery, command.TypeFullName, hasArrayFilter));
+                mongoQuery.Add("$set", MakeUpdateQueryBsonDocument(command.UpdateQuery, command.TypeFullName, hasArrayFilter));
             }
             if (!string.IsNullOrWhiteSpace(command.PushQuery))
             {
-                mongoQuery.Add("$push", MakePushQueryBosnDocument(command.PushQuery, command.TypeFullName, hasArrayFilter));
+                mongoQuery.Add("$push", MakePushQueryBsonDocument(command.PushQuery, command.TypeFullName, hasArrayFilter));
             }
 
             var collection = MongoRepository.GetTenantDataContext().GetCollection<BsonDocument>(command.TypeName + "s");
@@ -234,7 +234,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
             return collection.UpdateManyAsync(filter, mongoQuery);
         }
 
-        private BsonDocument MakeUpdateQueryBosnDocument(string query, string typeFullName, bool hasArrayFilter)
+        private BsonDocument MakeUpdateQueryBsonDocument(string query, string typeFullName, bool hasArrayFilter)
         {
             if (hasArrayFilter)
             {
@@ -246,7 +246,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
                 var entityType = AssemblyLoaderService.GetType(typeFullName);
 
                 var obj = JObject.Parse(query);
-                var dicitory = new Dictionary<string, Object>();
+                var elementFields = new Dictionary<string, Object>();
                 var objectName = string.Empty;
 
                 foreach (var item in obj)
@@ -255,36 +255,36 @@ namespace ObvaRen.GraphQL.CommandHandlers
                     {
                         var items = item.Key.Split(".$.");
                         objectName = items[0];
-                        dicitory.Add(items[1], item.Value);
+                        elementFields.Add(items[1], item.Value);
                     }
                 }
 
                 var typeWiseQuery = new Dictionary<string, IEnumerable<Dictionary<string, object>>>();
-                typeWiseQuery.Add(objectName, new Dictionary<string, object>[] { dicitory });
+                typeWiseQuery.Add(objectName, new Dictionary<string, object>[] { elementFields });
                 var typeValue = JObject.Parse(JsonConvert.SerializeObject(typeWiseQuery));
                 var result = ((JToken)typeValue).ToObject(entityType);
-                var doc1 = new BsonDocument(allowDuplicateNames: true);
+                var elementDocument = new BsonDocument(allowDuplicateNames: true);
 
                 foreach (var prop in typeValue)
                 {
-                    doc1 = ((IEnumerable<object>)entityType.GetProperty(prop.Key).GetValue(result)).FirstOrDefault().ToBsonDocument();
-                    doc1.Remove("_t");
+                    elementDocument = ((IEnumerable<object>)entityType.GetProperty(prop.Key).GetValue(result)).FirstOrDefault().ToBsonDocument();
+                    elementDocument.Remove("_t");
                 }
 
-                foreach (var item in dicitory.Keys)
+                foreach (var item in elementFields.Keys)
                 {
-                    if (!doc1.Contains(".$."))
+                    if (!elementDocument.Contains(".$."))
                     {
-                        if (doc1.Contains(item))
+                        if (elementDocument.Contains(item))
                         {
-                            doc1.Add(objectName + ".$." + item, doc1.GetValue(item));
+                            elementDocument.Add(objectName + ".$." + item, elementDocument.GetValue(item));
                         }
 
-                        doc1.Remove(item);
+                        elementDocument.Remove(item);
                     }
                 }
 
-                return doc1.Any() ? doc1 : BsonSerializer.Deserialize<BsonDocument>(query);
+                return elementDocument.Any() ? elementDocument : BsonSerializer.Deserialize<BsonDocument>(query);
             }
             catch
             {
@@ -292,7 +292,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
             }
         }
 
-        private BsonDocument MakePushQueryBosnDocument(string query, string typeFullName, bool hasArrayFilter)
+        private BsonDocument MakePushQueryBsonDocument(string query, string typeFullName, bool hasArrayFilter)
         {
             if (hasArrayFilter)
             {
@@ -319,10 +319,10 @@ namespace ObvaRen.GraphQL.CommandHandlers
 
                 foreach (var prop in typeValue)
                 {
-                    var doc1 = ((IEnumerable<object>)entityType.GetProperty(prop.Key).GetValue(result)).FirstOrDefault().ToBsonDocument();
-                    doc1.Remove("_t");
+                    var elementDocument = ((IEnumerable<object>)entityType.GetProperty(prop.Key).GetValue(result)).FirstOrDefault().ToBsonDocument();
+                    elementDocument.Remove("_t");
 
-                    doc.Add(prop.Key, doc1);
+                    doc.Add(prop.Key, elementDocument);
                 }
 
                 return doc.Any() ? doc : BsonSerializer.Deserialize<BsonDocument>(query);
@@ -343,7 +343,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
                 Type type = update.Value == null ? null : update.Value.GetType();
                 BsonDocument setDocument = new BsonDocument();
 
-                var isGeneric = update.Value != null && type != null && type.IsArray;
+                var isCollection = update.Value != null && type != null && type.IsArray;
 
                 if (nameSpace != null && !nameSpace.ToLower().StartsWith("system"))
                 {
@@ -352,33 +352,33 @@ namespace ObvaRen.GraphQL.CommandHandlers
                 }
                 else if (nameSpace == "System.Collections.Generic")
                 {
-                    isGeneric = true;
-                    setDocument = ConvertBsonDocument<BsonArray>(update, isGeneric);
+                    isCollection = true;
+                    setDocument = ConvertBsonDocument<BsonArray>(update, isCollection);
                 }
                 else
                 {
                     var updateValue = update.Value != null ? BsonValue.Create(update.Value) : BsonNull.Value;
 
-                    setDocument = (isGeneric && update.Key != "Tags") ? new BsonDocument(update.Key, new BsonDocument("$each", updateValue)) : new BsonDocument(update.Key, updateValue);
+                    setDocument = (isCollection && update.Key != "Tags") ? new BsonDocument(update.Key, new BsonDocument("$each", updateValue)) : new BsonDocument(update.Key, updateValue);
                 }
 
-                doc.Add((isGeneric && update.Key != "Tags") ? "$addToSet" : "$set", setDocument);
+                doc.Add((isCollection && update.Key != "Tags") ? "$addToSet" : "$set", setDocument);
             }
 
             return doc;
         }
 
-        private static BsonDocument ConvertBsonDocument<T>(KeyValuePair<string, object> update, bool isGeneric = false) where T : BsonValue
+        private static BsonDocument ConvertBsonDocument<T>(KeyValuePair<string, object> update, bool isCollection = false) where T : BsonValue
         {
             try
             {
-                return isGeneric ? new BsonDocument(update.Key, new BsonDocument("$each", update.Value.ToBsonDocument().AsBsonValue["_v"]
+                return isCollection ? new BsonDocument(update.Key, new BsonDocument("$each", update.Value.ToBsonDocument().AsBsonValue["_v"]
                     )) : new BsonDocument(update.Key, update.Value.ToBsonDocument().AsBsonValue["_v"]);
             }
             catch
             {
                 var data = BsonSerializer.Deserialize<T>(JsonConvert.SerializeObject(update.Value));
-                return isGeneric ? new BsonDocument(update.Key, new BsonDocument("$each", data)) : new BsonDocument(update.Key, data);
+                return isCollection ? new BsonDocument(update.Key, new BsonDocument("$each", data)) : new BsonDocument(update.Key, data);
             }
         }
 

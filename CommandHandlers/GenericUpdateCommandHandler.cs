@@ -64,14 +64,14 @@ namespace ObvaRen.GraphQL.CommandHandlers
             IBaseEntityValidator baseEntityValidator,
             IServiceClient zalvalorBus,
             IAssemblyLoaderService assemblyLoaderService,
-            IRepository rrepository, EntityCache entityCache, IConfiguration configuration)
+            IRepository mainRepository, EntityCache entityCache, IConfiguration configuration)
         {
             _redisCacheStorage = redisCacheStorage;
             _securityDataProvider = securityDataProvider;
             _baseEntityValidator = baseEntityValidator;
             _zalvalorBus = zalvalorBus;
             _mongoRepository = repository;
-            _repository = rrepository;
+            _repository = mainRepository;
             _assemblyLoaderService = assemblyLoaderService;
             _configuration = configuration;
             this.entityCache = entityCache;
@@ -167,37 +167,37 @@ namespace ObvaRen.GraphQL.CommandHandlers
         private ValidationResult ValidateAllObject(JObject EntityData, string TypeName, string Filter, Type entityType)
         {
             ValidationResult responseValidation = new ValidationResult();
-            var temp_collection = _mongoRepository
+            var collection = _mongoRepository
                                         .GetTenantDataContext()
                                         .GetCollection<BsonDocument>(TypeName + "s");
 
-            var filter_ = (FilterDefinition<BsonDocument>)BsonSerializer.Deserialize<BsonDocument>(Filter);
-            var _object = temp_collection.Find(filter_).ToEnumerable();
+            var filter = (FilterDefinition<BsonDocument>)BsonSerializer.Deserialize<BsonDocument>(Filter);
+            var records = collection.Find(filter).ToEnumerable();
             bool hasEntity = false;
-            foreach (var x in _object)
+            foreach (var record in records)
             {
 
 
                 // Incoming fields go in first so they take precedence over stored values of the
                 // same name.
-                IDictionary<string, object> myExpando = new ExpandoObject();
-                foreach (var obj in EntityData)
+                IDictionary<string, object> expando = new ExpandoObject();
+                foreach (var pair in EntityData)
                 {
-                    myExpando.Add(obj.Key, obj.Value);
+                    expando.Add(pair.Key, pair.Value);
                 }
 
-                JObject joAddress = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(x.ToDictionary()));
-                var keyFounds = typeof(EntityBase).GetProperties();
+                JObject storedRecord = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(record.ToDictionary()));
+                var entityProperties = typeof(EntityBase).GetProperties();
 
-                foreach (var property in joAddress)
+                foreach (var property in storedRecord)
                 {
                     // Stored fields that are EntityBase properties are left out, except "_id",
                     // which is renamed to ItemId.
-                    if (!keyFounds.Any(p => p.Name == property.Key) && !myExpando.ContainsKey(property.Key == "_id" ? "ItemId" : property.Key))
-                        myExpando.Add(property.Key == "_id" ? "ItemId" : property.Key, property.Value);
+                    if (!entityProperties.Any(p => p.Name == property.Key) && !expando.ContainsKey(property.Key == "_id" ? "ItemId" : property.Key))
+                        expando.Add(property.Key == "_id" ? "ItemId" : property.Key, property.Value);
                 }
-                var _obj = (EntityBase)((JToken)JObject.FromObject(myExpando)).ToObject(entityType);
-                var result = _baseEntityValidator.IsSatisfiedby(_obj, TypeName, false);
+                var entityObject = (EntityBase)((JToken)JObject.FromObject(expando)).ToObject(entityType);
+                var result = _baseEntityValidator.IsSatisfiedby(entityObject, TypeName, false);
                 // The first record's result is kept; once a failure is seen it sticks, otherwise
                 // the latest result replaces it.
                 if (!hasEntity)
@@ -230,10 +230,10 @@ namespace ObvaRen.GraphQL.CommandHandlers
         {
             var validationResult = new ValidationResult();
 
-            var entityPermisssionCache =
+            var entityPermissionCache =
                 await _redisCacheStorage.Get<EntityColumnPermisssion>(entityType, "");
-            if (authData.Roles == null || entityPermisssionCache.Permissions == null ||
-                !entityPermisssionCache.Permissions.Any(a =>
+            if (authData.Roles == null || entityPermissionCache.Permissions == null ||
+                !entityPermissionCache.Permissions.Any(a =>
                     authData.Roles.Contains(a)))
             {
                 // No roles, or no entity-level permissions in the cache, denies the whole update.
@@ -247,7 +247,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
             {
                 if (!UpdateIgnoredPropertyNames.Contains(propertyInfo.Key))
                 {
-                    if (!entityPermisssionCache.Attributes.Any(a =>
+                    if (!entityPermissionCache.Attributes.Any(a =>
                             a.ColumnName == propertyInfo.Key && a.Permissions !=null && a.Permissions.Any(a => authData.Roles.Contains(a))))
                     {
                         validationResult.Errors.Add(new ValidationFailure(
@@ -280,8 +280,8 @@ namespace ObvaRen.GraphQL.CommandHandlers
                 {
                     // A key with no matching property on the type is still written, with a null
                     // value.
-                    var _value = entityType.GetProperty(propertyInfo.Key)?.GetValue(entityObject, null);
-                    updates.Add(propertyInfo.Key, _value);
+                    var value = entityType.GetProperty(propertyInfo.Key)?.GetValue(entityObject, null);
+                    updates.Add(propertyInfo.Key, value);
                 }
             }
 
@@ -298,14 +298,14 @@ namespace ObvaRen.GraphQL.CommandHandlers
             if (incQuery != null)
                 updatedDocument.Add("$inc", incQuery);
 
-            var _collection = _mongoRepository.GetTenantDataContext()
+            var collection = _mongoRepository.GetTenantDataContext()
                 .GetCollection<BsonDocument>(entityName + "s");
 
             // A change log is written only when exactly one record matches; multi-record updates
             // have no change log.
-            if (_collection.Find(filter).CountDocuments() == 1)
+            if (collection.Find(filter).CountDocuments() == 1)
             {
-                var entityToUpdate = (EntityBase)BsonSerializer.Deserialize(_collection.Find(filter).FirstOrDefault(), entityType);
+                var entityToUpdate = (EntityBase)BsonSerializer.Deserialize(collection.Find(filter).FirstOrDefault(), entityType);
 
                 var authData = _securityDataProvider.GetSecurityContext();
 
@@ -321,14 +321,14 @@ namespace ObvaRen.GraphQL.CommandHandlers
             }
 
             // The returned task is not awaited here; the caller's await covers it.
-            return _collection.UpdateManyAsync(filter, updatedDocument);
+            return collection.UpdateManyAsync(filter, updatedDocument);
         }
 
         private BsonDocument MakeUpdatedDocument(IDictionary<string, object> updates)
         {
             // The true argument allows duplicate names, so each field appends its own "$set" entry
             // instead of replacing the earlier one.
-            BsonDocument updateTask = new BsonDocument(true);
+            BsonDocument updateDocument = new BsonDocument(true);
 
             foreach (var update in updates)
             {
@@ -358,10 +358,10 @@ namespace ObvaRen.GraphQL.CommandHandlers
                     }
                 }
 
-                updateTask.Add("$set", parsedObject);
+                updateDocument.Add("$set", parsedObject);
             }
 
-            return updateTask;
+            return updateDocument;
         }
 
         private static BsonDocument ConvertBsonDocument<T>(KeyValuePair<string, object> update) where T : BsonValue
@@ -374,8 +374,8 @@ namespace ObvaRen.GraphQL.CommandHandlers
             }
             catch
             {
-                var arrayValue = BsonSerializer.Deserialize<T>(JsonConvert.SerializeObject(update.Value));
-                return new BsonDocument(update.Key, arrayValue);
+                var parsedValue = BsonSerializer.Deserialize<T>(JsonConvert.SerializeObject(update.Value));
+                return new BsonDocument(update.Key, parsedValue);
             }
         }
 
