@@ -116,7 +116,7 @@ namespace ObvaRen.GraphQL.Extensions
         /// </summary>
         public async Task<Response> InsertAsync<T>(T record)
         {
-            var respone = await this.genericInsertCommandHandler.HandleAsync(new GenericInsertCommand
+            var response = await this.genericInsertCommandHandler.HandleAsync(new GenericInsertCommand
             {
                 EntityData = record as Genesis.Framework.PDS.Entity.EntityBase,
                 TypeName = typeof(T).Name,
@@ -124,7 +124,7 @@ namespace ObvaRen.GraphQL.Extensions
             });
             return new Response
             {
-                ErrorMessages = respone.ErrorMessages
+                ErrorMessages = response.ErrorMessages
             };
         }
 
@@ -135,7 +135,7 @@ namespace ObvaRen.GraphQL.Extensions
         public async Task<Response> InsertAsync(object item, string entityName = null)
         {
             var entityType = string.IsNullOrEmpty(entityName) ? item.GetType() : GetEntityType(entityName);
-            var respone = await this.genericInsertCommandHandler.HandleAsync(new GenericInsertCommand
+            var response = await this.genericInsertCommandHandler.HandleAsync(new GenericInsertCommand
             {
                 EntityData = item as Genesis.Framework.PDS.Entity.EntityBase,
                 TypeName = entityType.Name,
@@ -143,7 +143,7 @@ namespace ObvaRen.GraphQL.Extensions
             });
             return new Response
             {
-                ErrorMessages = respone.ErrorMessages
+                ErrorMessages = response.ErrorMessages
             };
         }
 
@@ -153,7 +153,7 @@ namespace ObvaRen.GraphQL.Extensions
         /// </summary>
         public async Task<Response> DeleteAsync<T>(string filter)
         {
-            var respone = await this.genericDeleteCommandHandler.HandleAsync(new GenericDeleteCommand
+            var response = await this.genericDeleteCommandHandler.HandleAsync(new GenericDeleteCommand
             {
                 Filter = filter,
                 TypeName = typeof(T).Name,
@@ -161,7 +161,7 @@ namespace ObvaRen.GraphQL.Extensions
             });
             return new Response
             {
-                ErrorMessages = respone.ErrorMessages
+                ErrorMessages = response.ErrorMessages
             };
         }
 

@@ -16,22 +16,22 @@ namespace ObvaRen.GraphQL.Infrastructure
         /// Static, so every instance and every scan call share one registry, keyed by full type
         /// name and kept in key order; entries are only ever added.
         /// </summary>
-        private static readonly IDictionary<string, Type> primaryEntityDefinations = new SortedDictionary<string, Type>();
-        private static readonly IDictionary<string, Type> tagValidatorsDefinations = new SortedDictionary<string, Type>();
-        private static readonly IDictionary<string, Type> childTagValidatorsDefinations = new SortedDictionary<string, Type>();
+        private static readonly IDictionary<string, Type> primaryEntityDefinitions = new SortedDictionary<string, Type>();
+        private static readonly IDictionary<string, Type> tagValidatorsDefinitions = new SortedDictionary<string, Type>();
+        private static readonly IDictionary<string, Type> childTagValidatorsDefinitions = new SortedDictionary<string, Type>();
 
 
         /// <summary>
         /// Returns null when the full name was never registered.
         /// </summary>
-        public Type GetType(string typeFullName) => primaryEntityDefinations.ContainsKey(typeFullName) ? primaryEntityDefinations[typeFullName] : null;
+        public Type GetType(string typeFullName) => primaryEntityDefinitions.ContainsKey(typeFullName) ? primaryEntityDefinitions[typeFullName] : null;
         /// <summary>
         /// Matches the short name case-sensitively; if two entities share a short name, the one
         /// whose full name sorts first wins.
         /// </summary>
-        public Type GetEntityType(string entityName) => primaryEntityDefinations.Values.FirstOrDefault(value => value.Name.Equals(entityName));
+        public Type GetEntityType(string entityName) => primaryEntityDefinitions.Values.FirstOrDefault(value => value.Name.Equals(entityName));
         public Type GetConnectionEntityType() => typeof(Connection);
-        public IEnumerable<Type> GetPdsEntityTypes() => primaryEntityDefinations.Values.Where(p => typeof(BlocksRootEntityBase).IsAssignableFrom(p) && typeof(IRowLevelSecurity).IsAssignableFrom(p) && p.IsClass);
+        public IEnumerable<Type> GetPdsEntityTypes() => primaryEntityDefinitions.Values.Where(p => typeof(BlocksRootEntityBase).IsAssignableFrom(p) && typeof(IRowLevelSecurity).IsAssignableFrom(p) && p.IsClass);
 
         /// <summary>
         /// Scan for Primary Entities directory must contains "Entities" 
@@ -52,13 +52,13 @@ namespace ObvaRen.GraphQL.Infrastructure
             {
                 // The check ignores case, so a type whose full name differs from a registered one
                 // only by case is skipped.
-                if (!primaryEntityDefinations.Any(t => t.Key.Equals(entityType.FullName, StringComparison.InvariantCultureIgnoreCase)))
+                if (!primaryEntityDefinitions.Any(t => t.Key.Equals(entityType.FullName, StringComparison.InvariantCultureIgnoreCase)))
                 {                    
                     try
                     {
                         // If Add throws, the class map step is skipped; if the class map step
                         // throws, the type stays registered.
-                        primaryEntityDefinations.Add(entityType.FullName, entityType);
+                        primaryEntityDefinitions.Add(entityType.FullName, entityType);
                         LookupBsonClassMap(entityType);
                     }
                     catch(Exception ex)
@@ -68,7 +68,7 @@ namespace ObvaRen.GraphQL.Infrastructure
                     logger.LogInformation($"Entity {entityType.FullName} is loaded");
                 }
             }
-            logger.LogInformation($"Scanner found a total of {primaryEntityDefinations.Count} entities.");
+            logger.LogInformation($"Scanner found a total of {primaryEntityDefinitions.Count} entities.");
         }
 
         public static void ScanTagValidators(IServiceCollection container, string assemblyRootDirectory, ILogger<TypeLoader> logger, List<Type> EntityTypes = null, bool fromAppRootFolder=true)
@@ -87,25 +87,25 @@ namespace ObvaRen.GraphQL.Infrastructure
                    && exportedType.BaseType.GetGenericTypeDefinition() == typeof(ITagSpecificValidator<>)));
                 }, logger, fromAppRootFolder);
 
-            foreach (var tagvalidatorType in tagValidatorTypes)
+            foreach (var tagValidatorType in tagValidatorTypes)
             {
-                if (!tagValidatorsDefinations.Any(t => t.Key.Equals(tagvalidatorType.FullName, StringComparison.InvariantCultureIgnoreCase)))
+                if (!tagValidatorsDefinitions.Any(t => t.Key.Equals(tagValidatorType.FullName, StringComparison.InvariantCultureIgnoreCase)))
                 {
                     try
                     {
-                        tagValidatorsDefinations.Add(tagvalidatorType.FullName, tagvalidatorType);
+                        tagValidatorsDefinitions.Add(tagValidatorType.FullName, tagValidatorType);
                         // Registered under its concrete type, so it is resolved by that type, one
                         // instance per container.
-                        container.AddSingleton(tagvalidatorType);
+                        container.AddSingleton(tagValidatorType);
                     }
                     catch (Exception ex)
                     {
-                        logger.LogInformation($"Duplicate TagValidator {tagvalidatorType.FullName} is not loaded - {ex.Message}");
+                        logger.LogInformation($"Duplicate TagValidator {tagValidatorType.FullName} is not loaded - {ex.Message}");
                     }
-                    logger.LogInformation($"TagValidator {tagvalidatorType.FullName} is loaded");
+                    logger.LogInformation($"TagValidator {tagValidatorType.FullName} is loaded");
                 }
             }
-            logger.LogInformation("Scanner found a total of {Count} TagValidators.", tagValidatorsDefinations.Count);
+            logger.LogInformation("Scanner found a total of {Count} TagValidators.", tagValidatorsDefinitions.Count);
         }
 
 
@@ -125,23 +125,23 @@ namespace ObvaRen.GraphQL.Infrastructure
                    && exportedType.BaseType.GetGenericTypeDefinition() == typeof(BlocksRootEntityBaseValidator<>)));
                 }, logger,fromAppRootFolder);
 
-            foreach (var tagvalidatorType in tagValidatorTypes)
+            foreach (var tagValidatorType in tagValidatorTypes)
             {
-                if (!childTagValidatorsDefinations.Any(t => t.Key.Equals(tagvalidatorType.FullName, StringComparison.InvariantCultureIgnoreCase)))
+                if (!childTagValidatorsDefinitions.Any(t => t.Key.Equals(tagValidatorType.FullName, StringComparison.InvariantCultureIgnoreCase)))
                 {
                     try
                     {
-                        childTagValidatorsDefinations.Add(tagvalidatorType.FullName, tagvalidatorType);
-                        container.AddSingleton(tagvalidatorType);
+                        childTagValidatorsDefinitions.Add(tagValidatorType.FullName, tagValidatorType);
+                        container.AddSingleton(tagValidatorType);
                     }
                     catch(Exception ex)
                     {
-                        logger.LogInformation($"Duplicate Child TagValidator {tagvalidatorType.FullName} is not loaded - {ex.Message}");
+                        logger.LogInformation($"Duplicate Child TagValidator {tagValidatorType.FullName} is not loaded - {ex.Message}");
                     }
-                    logger.LogInformation($"Child TagValidator {tagvalidatorType.FullName} is loaded");
+                    logger.LogInformation($"Child TagValidator {tagValidatorType.FullName} is loaded");
                 }
             }
-            logger.LogInformation($"Scanner found a total of {childTagValidatorsDefinations.Count()} Child TagValidators.");
+            logger.LogInformation($"Scanner found a total of {childTagValidatorsDefinitions.Count()} Child TagValidators.");
         }
 
         private static void LookupBsonClassMap(Type entityType)

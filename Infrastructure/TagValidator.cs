@@ -22,7 +22,7 @@ namespace ObvaRen.GraphQL.Infrastructure
                 .Must(NotExceedMaxLength).WithMessage($"Tag Length should not be more than {MaximumTagLength}.")
                 .Must(NotStartWithSpace).WithMessage("Tag should not begin with space.")
                 .Must(NotEndWithSpace).WithMessage("Tag should not end with space.")
-                .Must(NotContainInvalidCaharacters).WithMessage("One ore more invalid character found in tag some of your tag names." +
+                .Must(NotContainInvalidCharacters).WithMessage("One ore more invalid character found in tag some of your tag names." +
                     "Use only alphaneumaric English letters.")
                 .Must(NotContainRedundantSpace).WithMessage("Redundant Space is no allowed for tag");
         }
@@ -42,7 +42,7 @@ namespace ObvaRen.GraphQL.Infrastructure
         /// Allows only ASCII letters, digits, space and hyphen; accented or other Unicode letters
         /// fail.
         /// </summary>
-        private bool NotContainInvalidCaharacters(string tag)
+        private bool NotContainInvalidCharacters(string tag)
         {
             foreach (char t in tag)
             {

@@ -43,11 +43,11 @@ namespace ObvaRen.GraphQL.Infrastructure
             {
                 try
                 {
-                    var tagValidator = mongodbDataContextProvider.GetTenantDataContext(tenant.ItemId).GetCollection<TagValidatorEntity>(CollectionName, null).Find(_ => true).ToList();
+                    var tenantTagValidators = mongodbDataContextProvider.GetTenantDataContext(tenant.ItemId).GetCollection<TagValidatorEntity>(CollectionName, null).Find(_ => true).ToList();
                     // TenantId is set from the tenant being loaded, not taken from the stored
                     // document.
-                    tagValidator.ForEach(lr => lr.TenantId = tenant.ItemId);
-                    tagValidators.AddRange(tagValidator);
+                    tenantTagValidators.ForEach(lr => lr.TenantId = tenant.ItemId);
+                    tagValidators.AddRange(tenantTagValidators);
                 }
                 catch (Exception ex)
                 {

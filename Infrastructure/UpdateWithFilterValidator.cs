@@ -31,10 +31,10 @@ namespace ObvaRen.GraphQL.Infrastructure
             RuleForEach(u => u.Tags).SetValidator(tagValidator);
             // The permission check uses the runtime type name as the entity name and goes to the
             // repository once per entity.
-            RuleFor(u => u.ItemId).Must(HavePreviledgeToUpdate).WithMessage("Current user does not have permission to update the entity");
+            RuleFor(u => u.ItemId).Must(HavePrivilegeToUpdate).WithMessage("Current user does not have permission to update the entity");
         }
 
-        bool HavePreviledgeToUpdate(EntityBase entity, string arg)
+        bool HavePrivilegeToUpdate(EntityBase entity, string arg)
         {
             var securityContext = securityContextProvider.GetSecurityContext();
             return validationRepository.EntityExistsWithUpdatePermission(entity.GetType().Name,entity.ItemId, securityContext.UserId, securityContext.Roles.ToArray());

@@ -44,9 +44,9 @@ namespace ObvaRen.GraphQL.QueryHandlers
             FilterDefinition<BsonDocument> filter = BsonSerializer.Deserialize<BsonDocument>(query.Filter);
             FieldDefinition<BsonDocument> unwind = query.Unwind;
 
-            var _securityContext = _securityDataProvider.GetSecurityContext();
+            var securityContext = _securityDataProvider.GetSecurityContext();
 
-            filter = RowLevelSecurityFilterInjection.InjectRowLevelSecurityFilter(filter, PdsActionEnum.Read, _securityContext, _securityContext.Roles.ToList());
+            filter = RowLevelSecurityFilterInjection.InjectRowLevelSecurityFilter(filter, PdsActionEnum.Read, securityContext, securityContext.Roles.ToList());
             if (CheckConfigIfFilterIsMarkedToDeleteEnable())
                 filter = filter & BsonSerializer.Deserialize<BsonDocument>("{'IsMarkedToDelete' : false}");
 
@@ -63,34 +63,34 @@ namespace ObvaRen.GraphQL.QueryHandlers
             int skipCount = query.PageSize * (query.PageNumber - 1);
             var collection = _repository.GetTenantDataContext()
                         .GetCollection<BsonDocument>(query.EntityName + "s");
-            var firstAggeregate = collection.Aggregate().Match(filter);
+            var aggregate = collection.Aggregate().Match(filter);
 
             if (!string.IsNullOrEmpty(query.Unwind))
             {
-                firstAggeregate = firstAggeregate.Unwind(unwind);
+                aggregate = aggregate.Unwind(unwind);
             }
 
-            firstAggeregate = firstAggeregate.Group(BsonDocument.Parse(query.Group));
+            aggregate = aggregate.Group(BsonDocument.Parse(query.Group));
 
             if (!string.IsNullOrEmpty(query.Sort))
             {
 
-                firstAggeregate = firstAggeregate.Sort(BsonDocument.Parse(query.Sort));
+                aggregate = aggregate.Sort(BsonDocument.Parse(query.Sort));
 
             }
 
             if (query.ReturnCount)
             {
-                response.TotalCount = firstAggeregate.Count().FirstOrDefault()?.Count ?? 0;
+                response.TotalCount = aggregate.Count().FirstOrDefault()?.Count ?? 0;
             }
 
             // Paging
-            firstAggeregate = firstAggeregate.Skip(skipCount)
+            aggregate = aggregate.Skip(skipCount)
                        .Limit(query.PageSize);
 
             if (query.ReturnData)
             {
-                var documents = firstAggeregate.ToList();
+                var documents = aggregate.ToList();
                 response.Data = documents.Select(document => BsonSerializer.Deserialize<object>(document));
 
             }
