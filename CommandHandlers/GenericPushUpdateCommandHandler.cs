@@ -18,7 +18,7 @@ using ObvaRen.GraphQL.Validators;
 
 namespace ObvaRen.GraphQL.CommandHandlers
 {
-    public class GenericPushUpdateCommandHandler : Genesis.Framework.Infrastructure.ICommandHandler<GenericPushUpdateCommand, GraphQlCommandResponse>
+    public class GenericPushUpdateCommandHandler : ICommandHandler<GenericPushUpdateCommand, GraphQlCommandResponse>
     {
         private readonly EntityCache entityCache;
 
@@ -45,7 +45,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
         public async Task<GraphQlCommandResponse> HandleAsync(GenericPushUpdateCommand command)
         {
             var entityType = AssemblyLoaderService.GetType(command.TypeFullName);
-            var entityObject = (EntityBase)((JToken)command.EntityData).ToObject(entityType);
+            var entityObject = (EntityBase)command.EntityData.ToObject(entityType);
 
             var responseValidation = ValidateAllObject(command.EntityData, command.TypeName, command.Filter, entityType);
             if (!responseValidation.IsValid)
@@ -106,7 +106,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
                     }
                 }
 
-                var entityObject = (EntityBase)((JToken)JObject.FromObject(expando)).ToObject(entityType);
+                var entityObject = (EntityBase)JObject.FromObject(expando).ToObject(entityType);
 
                 var entityValidation = BaseEntityValidator.IsSatisfiedby(entityObject, TypeName, false);
 
@@ -262,7 +262,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
                 var typeWiseQuery = new Dictionary<string, IEnumerable<Dictionary<string, object>>>();
                 typeWiseQuery.Add(objectName, new Dictionary<string, object>[] { elementFields });
                 var typeValue = JObject.Parse(JsonConvert.SerializeObject(typeWiseQuery));
-                var result = ((JToken)typeValue).ToObject(entityType);
+                var result = typeValue.ToObject(entityType);
                 var elementDocument = new BsonDocument(allowDuplicateNames: true);
 
                 foreach (var prop in typeValue)
@@ -314,7 +314,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
                 }
 
                 var typeValue = JObject.Parse(JsonConvert.SerializeObject(typeWiseQuery));
-                var result = ((JToken)typeValue).ToObject(entityType);
+                var result = typeValue.ToObject(entityType);
                 var doc = new BsonDocument(allowDuplicateNames: true);
 
                 foreach (var prop in typeValue)
@@ -384,13 +384,11 @@ namespace ObvaRen.GraphQL.CommandHandlers
 
         private GraphQlDataChangeEvent CreateEventData(GenericPushUpdateCommand command)
         {
-            var eventData = new GraphQlDataChangeEvent
+            return new GraphQlDataChangeEvent
             {
                 EventType = command.TypeName + ".Updated",
                 EventTriggeredByJsonPayload = JsonConvert.SerializeObject(command)
             };
-
-            return eventData;
         }
 
         public GraphQlCommandResponse Handle(GenericPushUpdateCommand command)

@@ -82,7 +82,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
             var entityType = _assemblyLoaderService.GetType(command.TypeFullName);
             // The payload is bound to the resolved type so that each value written later comes
             // from the typed property, not from the raw JSON.
-            var entityObject = (EntityBase)((JToken)command.EntityData).ToObject(entityType)!;
+            var entityObject = (EntityBase)command.EntityData.ToObject(entityType)!;
             // Checked against the stored records the filter matches, not only the incoming fields,
             // so rules spanning unsent fields still apply.
             var responseValidation = ValidateAllObject(command.EntityData, command.TypeName, command.Filter, entityType);
@@ -95,7 +95,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
 
             // The filter arrives as a JSON string and is parsed into a BSON document, which
             // converts implicitly to a filter definition.
-            var filter = (FilterDefinition<BsonDocument>)BsonSerializer.Deserialize<BsonDocument>(command.Filter);
+            FilterDefinition<BsonDocument> filter = BsonSerializer.Deserialize<BsonDocument>(command.Filter);
 
             //injecting rowleveSecurity filter
             filter = RowLevelSecurityFilterInjection.InjectRowLevelSecurityFilter(filter, PdsActionEnum.UpdateRow,authData);
@@ -171,7 +171,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
                                         .GetTenantDataContext()
                                         .GetCollection<BsonDocument>(TypeName + "s");
 
-            var filter = (FilterDefinition<BsonDocument>)BsonSerializer.Deserialize<BsonDocument>(Filter);
+            var filter = BsonSerializer.Deserialize<BsonDocument>(Filter);
             var records = collection.Find(filter).ToEnumerable();
             bool hasEntity = false;
             foreach (var record in records)
@@ -196,7 +196,7 @@ namespace ObvaRen.GraphQL.CommandHandlers
                     if (!entityProperties.Any(p => p.Name == property.Key) && !expando.ContainsKey(property.Key == "_id" ? "ItemId" : property.Key))
                         expando.Add(property.Key == "_id" ? "ItemId" : property.Key, property.Value);
                 }
-                var entityObject = (EntityBase)((JToken)JObject.FromObject(expando)).ToObject(entityType);
+                var entityObject = (EntityBase)JObject.FromObject(expando).ToObject(entityType);
                 var result = _baseEntityValidator.IsSatisfiedby(entityObject, TypeName, false);
                 // The first record's result is kept; once a failure is seen it sticks, otherwise
                 // the latest result replaces it.
@@ -205,16 +205,9 @@ namespace ObvaRen.GraphQL.CommandHandlers
                     responseValidation = result;
                     hasEntity = true;
                 }
-                else
+                else if (responseValidation.IsValid)
                 {
-                    if (!responseValidation.IsValid)
-                    {
-                        responseValidation = responseValidation;
-                    }
-                    else
-                    {
-                        responseValidation = result;
-                    }
+                    responseValidation = result;
                 }
             }
             return responseValidation;

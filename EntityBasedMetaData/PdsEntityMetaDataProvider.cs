@@ -31,8 +31,7 @@ namespace ObvaRen.GraphQL.EntityBasedMetaData
         {
             if (PdsEntityMetaDataBuilderHelper.HasEntityMetaListKey(type.Name))
             {
-                var entityMeta = PdsEntityMetaDataBuilderHelper.GetEntityMetaListValue(type.Name);
-                return entityMeta;
+                return PdsEntityMetaDataBuilderHelper.GetEntityMetaListValue(type.Name);
             }
             var entity = new EntityMeta()
             {

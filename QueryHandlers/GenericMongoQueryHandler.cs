@@ -117,9 +117,7 @@ namespace ObvaRen.GraphQL.QueryHandlers
 
         private List<string> InjectColumnLevelSecurity(GenericMongoQuery query, List<string> roles)
         {
-            string key = query.TypeName;
-
-            var data = _redisCacheStorage.Get<EntityColumnPermisssion>(key, "").GetAwaiter().GetResult();
+            var data = _redisCacheStorage.Get<EntityColumnPermisssion>(query.TypeName, "").GetAwaiter().GetResult();
             if (data.Attributes == null)
             {
                 return new List<string>();
@@ -129,11 +127,9 @@ namespace ObvaRen.GraphQL.QueryHandlers
                         .Where(a => a.Permissions != null && a.Permissions.Any(p => roles.Contains(p)))
                         .ToList();
 
-            var projection = query.ProjectedFields
+            return query.ProjectedFields
                                 .Where(f => permittedFields.Any(p => p.ColumnName == f))
                                 .ToList();
-
-            return projection;
         }
 
         private static BsonDocument BuildProjection(GenericMongoQuery query)

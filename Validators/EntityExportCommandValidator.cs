@@ -62,7 +62,6 @@ namespace ObvaRen.GraphQL.Validators
                 return false;
 
             var allowedPermissions = entityPermissions.Permissions.ToList();
-            SecurityDataProvider.GetSecurityContext();
 
             return roles != null && allowedPermissions.Any(p => roles.Contains(p));
         }

@@ -80,11 +80,10 @@ namespace ObvaRen.GraphQL.Validators
 
         private bool CheckConfigIfFilterIsMarkedToDeleteEnable()
         {
-            var pdsBuilder = Builders<PdsConfig>.Filter.Empty;
-            var whereClauseBson = pdsBuilder;
-            var config = _mongoRepository.GetTenantDataContext().GetCollection<PdsConfig>("PdsConfigs").Find(whereClauseBson).FirstOrDefault();
+            var configFilter = Builders<PdsConfig>.Filter.Empty;
+            var config = _mongoRepository.GetTenantDataContext().GetCollection<PdsConfig>("PdsConfigs").Find(configFilter).FirstOrDefault();
 
-            return (config != null && config.FilterIsMarkedToDelete) ? true : false;
+            return config != null && config.FilterIsMarkedToDelete;
         }
     }
 }
